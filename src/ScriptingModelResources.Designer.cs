@@ -51,7 +51,7 @@ namespace FendaVia.Influx.ScriptingEngine {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to {1}{0}{0}timestamp : {2}.
+        ///   Looks up a localized string similar to {1}, timestamp : {0}.
         /// </summary>
         internal static string DataSampleValuePrint {
             get {
@@ -60,7 +60,7 @@ namespace FendaVia.Influx.ScriptingEngine {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Script execution failed with exit code &apos;{0}&apos;..
+        ///   Looks up a localized string similar to Script &apos;{0}&apos; execution failed with exit code &apos;{1}&apos;..
         /// </summary>
         internal static string ExitCodeError {
             get {
@@ -124,7 +124,7 @@ namespace FendaVia.Influx.ScriptingEngine {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The model type &apos;{0} ({1})&apos; is not supported..
+        ///   Looks up a localized string similar to The type &apos;{0}&apos; is not supported..
         /// </summary>
         internal static string TypeIsNotSupported {
             get {

@@ -1,5 +1,3 @@
-using Influx.AspNetCore.Results;
-using Influx.AspNetCore.Models;
 using FendaVia.Influx.ScriptingEngine.Api;
 
 namespace FendaVia.Influx.ScriptingEngine.Models;

@@ -3,7 +3,6 @@ namespace FendaVia.Influx.ScriptingEngine.Entities.Filter
     using FendaVia.Em2s;
     using FendaVia.Influx.Entities;
     using FendaVia.Influx.ScriptingEngine.Api;
-    using FendaVia.Influx.ScriptingEngine.Entities.Parser;
     using System.Reflection;
     using System.Text.RegularExpressions;
 
