@@ -184,8 +184,9 @@ namespace FendaVia.Em2s.TimeSeries
             Samples.Sort((a, b) => a.Time.CompareTo(b.Time));
         }
 
+        /// <summary>An end left unset (the first day of year 1, after any time zone shift) leaves the range open.</summary>
         private static IEnumerable<DataSample<T>> InRange(IEnumerable<DataSample<T>> samples, DateTime start, DateTime end, bool includeMissing) =>
-            samples.Where(s => s.Time >= start && s.Time <= end && (includeMissing || !s.IsMissing)).OrderBy(s => s.Time);
+            samples.Where(s => s.Time >= start && (s.Time <= end || end < new DateTime(1, 1, 2)) && (includeMissing || !s.IsMissing)).OrderBy(s => s.Time);
     }
 
     public class ScalarTimeSeries : TimeSeries<double>
