@@ -51,7 +51,7 @@ public class ApiDataTests(HostFixture host)
     [InlineData(2, "Reconstructed", "reconstructed")]
     [InlineData(3, "User", "not allowed, reserved")]
     [InlineData(4, "Checked", "not supported")]
-    public async Task SaveWithARunKeyStoresSamplesWithStatusAndTags(int minute, string status, string expected)
+    public async Task SaveWithARunKeyStoresSamplesWithStatusAndTags(int minute, string? status, string expected)
     {
         var session = host.Host.Services.GetRequiredService<IScriptDataSessionManager>().CreateNewDataSession();
         session.ForecastTime = new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc);

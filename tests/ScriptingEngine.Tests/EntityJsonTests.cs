@@ -17,7 +17,7 @@ public class EntityJsonTests(HostFixture host)
     [Theory]
     [InlineData(0, null)]
     [InlineData(2, "North rain")]
-    public async Task GetEntityAnswersItsJson(int queryDepth, string rainName)
+    public async Task GetEntityAnswersItsJson(int queryDepth, string? rainName)
     {
         var entity = (await host.GetJson($"api/models/development/entity?entity={HostFixture.North}&queryDepth={queryDepth}")).Single();
 
@@ -120,7 +120,7 @@ public class EntityFilterTests(HostFixture host)
     [InlineData(null, true, "Pump station")]
     [InlineData(nameof(Area), true, "North>Pump station")]
     [InlineData(nameof(Asset), false, "")]
-    public void FilterLevelsKeepOrTruncateIntermediateNodes(string firstLevelType, bool truncate, string expected)
+    public void FilterLevelsKeepOrTruncateIntermediateNodes(string? firstLevelType, bool truncate, string expected)
     {
         var serializer = new HierarchyEntitySerializer(Metadata, host.Host.Services.GetRequiredService<IEntityStore>(),
             host.Host.Services.GetRequiredService<IHierarchyService>(), truncate);
