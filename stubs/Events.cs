@@ -232,12 +232,10 @@ public sealed class EventDataGeneratorContext
     {
         EventRepository = eventRepository;
         CancellationToken = cancellationToken;
-        Changes = changes;
     }
 
     public IEventRepository EventRepository { get; }
     public CancellationToken CancellationToken { get; }
-    public List<TimeSeriesDataSamplesChange> Changes { get; }
 }
 
 /// <summary>Makes the event of an instance from its data or occurrences, and stores it as the active one.</summary>

@@ -76,11 +76,7 @@ namespace FendaVia.Em2s.Execution
             }
 
             DataSample<double>[] samples = [new() { Time = time, Value = fault ? 1 : 0, UpdatedTime = DateTime.UtcNow }];
-            lock (ExecutionFaultTimeSeries)
-            {
-                ExecutionFaultTimeSeries.Write(samples);
-            }
-
+            ExecutionFaultTimeSeries.Write(samples);
             using var dispatcher = computeDispatcherFactory.Create(Name);
             dispatcher.AppendObservedAndForecastCompute(samples, time, ExecutionFaultTimeSeries);
         }

@@ -168,20 +168,23 @@ namespace FendaVia.Em2s.TimeSeries
         /// <summary>Stores the samples, each replacing the one of the same time and forecast.</summary>
         public void Write(IEnumerable<DataSample<T>> samples)
         {
-            foreach (var sample in samples)
+            lock (Samples)
             {
-                var existing = Samples.Find(s => s.Time == sample.Time && s.ForecastTime == sample.ForecastTime);
-                if (existing is null)
+                foreach (var sample in samples)
                 {
-                    Samples.Add(sample);
+                    var existing = Samples.Find(s => s.Time == sample.Time && s.ForecastTime == sample.ForecastTime);
+                    if (existing is null)
+                    {
+                        Samples.Add(sample);
+                    }
+                    else
+                    {
+                        existing.Update(sample);
+                    }
                 }
-                else
-                {
-                    existing.Update(sample);
-                }
-            }
 
-            Samples.Sort((a, b) => a.Time.CompareTo(b.Time));
+                Samples.Sort((a, b) => a.Time.CompareTo(b.Time));
+            }
         }
 
         /// <summary>An end left unset (the first day of year 1, after any time zone shift) leaves the range open.</summary>
@@ -227,11 +230,7 @@ namespace FendaVia.Em2s.TimeSeries
                 sample.UpdatedTime = now;
             }
 
-            lock (Series)
-            {
-                Series.Write(samples);
-            }
-
+            Series.Write(samples);
             return Task.CompletedTask;
         }
     }
