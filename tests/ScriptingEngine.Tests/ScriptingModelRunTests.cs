@@ -1,5 +1,9 @@
+using System.Collections.ObjectModel;
+using FendaVia.Em2s.Metadata;
 using FendaVia.Em2s.TimeSeries;
 using FendaVia.Influx.Execution;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace FendaVia.Influx.ScriptingEngine.Tests;
@@ -35,5 +39,53 @@ public class ScriptingModelRunTests(HostFixture host)
 
         Assert.False(execution.Success);
         Assert.Contains(error, execution.Errors);
+    }
+
+    [Fact]
+    public void ManualRunArgumentsReplaceTheConfiguredOnes()
+    {
+        var model = new ScriptingModel { Name = "arguments", CommandLine = "scripts/arguments.sh", CommandLineArguments = "configured", ExecutionTimeout = TimeSpan.FromSeconds(30) };
+
+        var execution = host.Host.Run(model, "alpha beta", null);
+
+        Assert.True(execution.Success, execution.Errors);
+        Assert.Equal("alpha beta", File.ReadAllText(Path.Combine(execution.RunDirectory, "arguments.txt")).Trim());
+    }
+
+    [Fact]
+    public void OfflineRunWritesItsTimeRoundedToTheMinute()
+    {
+        var model = new ScriptingModel { Name = "offline", CommandLine = "/bin/true", ExecutionTimeout = TimeSpan.FromSeconds(30) };
+
+        var execution = host.Host.Run(model, null, new DateTime(2026, 12, 1, 6, 0, 40, DateTimeKind.Utc));
+
+        Assert.True(execution.Success, execution.Errors);
+        var parameters = JObject.Parse(File.ReadAllText(Path.Combine(execution.RunDirectory, "parameters.json")));
+        Assert.Equal(new DateTime(2026, 12, 1, 6, 1, 0), (DateTime)parameters["time"]);
+    }
+
+    [Fact]
+    public void ValidationReportsDuplicateParameterNamesAndUnknownEntityTypes()
+    {
+        List<string> Errors(ScriptingModel model)
+        {
+            var context = new ObjectValidationContext(host.Host.Services.GetRequiredService<IModelMetadata>());
+            model.Validate(context);
+            return context.Errors;
+        }
+        var invalid = new ScriptingModel { Name = "invalid", CommandLine = "/bin/true" };
+        invalid.Parameters.Add(new ScriptingModelEntityParameter { ParameterName = "assets" });
+        invalid.Parameters.Add(new ScriptingModelEntityParameter
+        {
+            ParameterName = "assets", EntityTypes = new Collection<EntityTypeDefinition> { new() { TypeName = "NoSuchType" } },
+        });
+
+        Assert.Equal(
+            [
+                "Parameters: " + string.Format(ScriptingEngineResourcesUI.ErrorEntityTypeDoesntExist, "NoSuchType"),
+                "Parameters: " + string.Format(ScriptingEngineResourcesUI.ErrorParameterNameUnicity, "assets"),
+            ],
+            Errors(invalid));
+        Assert.Empty(Errors(host.Entity<ScriptingModel>(HostFixture.SampleScript)));
     }
 }
