@@ -38,9 +38,8 @@ namespace FendaVia.Influx.ScriptingEngine
         /// <inheritdoc/>
         public INestedFilter Clone()
         {
-            // Only nested filters are cloned. Members that are plain IEntityFilter are dropped
-            // from the clone, and so is NextLevelFilter. If every member is dropped, the clone
-            // accepts every entity.
+            // Nested filters are cloned, and members that are plain IEntityFilter are shared with
+            // the clone. NextLevelFilter is dropped from the clone.
             var clonedFilters = new List<IEntityFilter>();
 
             foreach (var filter in this.filters)
@@ -48,6 +47,10 @@ namespace FendaVia.Influx.ScriptingEngine
                 if (filter is INestedFilter nestedFilter)
                 {
                     clonedFilters.Add((IEntityFilter)nestedFilter.Clone());
+                }
+                else
+                {
+                    clonedFilters.Add(filter);
                 }
             }
 

@@ -297,7 +297,7 @@ namespace FendaVia.Influx.ScriptingEngine
                 
                 // With shell execute on, the command may be any file with an associated program,
                 // not only an executable.
-                var process = Process.Start(new ProcessStartInfo(command, commandLineArguments)
+                using var process = Process.Start(new ProcessStartInfo(command, commandLineArguments)
                 {
                     WorkingDirectory = execution.RunDirectory,
                     UseShellExecute = true,

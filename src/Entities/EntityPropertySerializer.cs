@@ -44,7 +44,7 @@ public class EntityPropertySerializer : EntitySerializer
         var proxy = new EntityBaseSerializerProxy(entity, currentDepth);
         var filteredProxy = new FilteredCheck<EntityBaseSerializerProxy>(proxy);
         filteredProxy.Children.AddRange(
-            GetChildren(proxy.Entity).SelectNonNull().SelectMany(e => GetAllChildren(e, currentDepth))
+            GetChildren(proxy.Entity).SelectNonNull().SelectMany(e => GetAllChildren(e, currentDepth + 1))
         );
         // Children are created before their parent exists, so their back-links are attached here.
         filteredProxy.Children.ForEach(child => child.Parent = filteredProxy);

@@ -115,6 +115,15 @@ public class EntityFilterTests(HostFixture host)
         Assert.False(filter.IsAccepted(new Area()));
     }
 
+    [Fact]
+    public void OrFilterCloneKeepsItsPlainMembers()
+    {
+        var clone = (IEntityFilter)new OrFilters(new AndFilters(new EntityTypeFilter(typeof(Asset)))).Clone();
+
+        Assert.True(clone.IsAccepted(new Asset()));
+        Assert.False(clone.IsAccepted(new Area()));
+    }
+
     [Theory]
     [InlineData(null, false, "North>Pump station")]
     [InlineData(null, true, "Pump station")]
