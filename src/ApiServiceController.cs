@@ -2,6 +2,7 @@ namespace FendaVia.Influx.ScriptingEngine;
 
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using FendaVia.Em2s;
@@ -38,6 +39,7 @@ public class ApiServiceController : ControllerBase
     private readonly IModelMetadata modelMetadata;
     private readonly JsonSerializerSettings serializerSettings;
     private readonly IRainEventRepository rainEventRepository;
+    private readonly string developmentApiKey;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="ApiServiceController"/> class.
@@ -51,12 +53,13 @@ public class ApiServiceController : ControllerBase
     /// <param name="apiServiceManager">The api service manager.</param>
     /// <param name="modelMetadata">The metadata.</param>
     /// <param name="logger">The logger.</param>
+    /// <param name="configuration">The configuration, which may name the development API key.</param>
     /// <exception cref="System.ArgumentNullException">
     /// eventManager
     /// or
     /// eventRepository. 
     /// </exception>
-    public ApiServiceController(IEventManager eventManager, IEventManagerConfiguration eventManagerConfiguration, IEventRepository eventRepository, IEventWorkflowManager eventWorkflowManager, IEntityStore entityStore, IRainEventRepository rainEventRepository, IApiServiceManager apiServiceManager, IModelMetadata modelMetadata, ILogger<ApiServiceController> logger)
+    public ApiServiceController(IEventManager eventManager, IEventManagerConfiguration eventManagerConfiguration, IEventRepository eventRepository, IEventWorkflowManager eventWorkflowManager, IEntityStore entityStore, IRainEventRepository rainEventRepository, IApiServiceManager apiServiceManager, IModelMetadata modelMetadata, ILogger<ApiServiceController> logger, IConfiguration configuration)
     {
         ValidationHelper.IsNotNull(eventManager);
         ValidationHelper.IsNotNull(eventManagerConfiguration);
@@ -73,6 +76,7 @@ public class ApiServiceController : ControllerBase
         this.apiServiceManager = apiServiceManager;
         this.modelMetadata = modelMetadata;
         this.logger = logger;
+        this.developmentApiKey = configuration[Consts.DevelopmentApiKeySetting];
 
         this.serializerSettings = new JsonSerializerSettings
         {
@@ -173,7 +177,6 @@ public class ApiServiceController : ControllerBase
     /// <param name="eventDatas">The client entity event datas.</param>
     /// <returns>an <see cref="ApiEventResponse"/> instance or InvalidOperationException.</returns>
     /// <exception cref="MethodAccessException">The service API key is missing.</exception>
-    /// <exception cref="InvalidOperationException">The entity with the specified identifier is missing.</exception>
     [HttpPost]
     [Route("{apikey}/event/event-data")]
     public Api.ApiEventResponse SaveEventDataFromScripingData(string apikey, [FromBody] ClientEntityEventDatas[] eventDatas)
@@ -208,7 +211,6 @@ public class ApiServiceController : ControllerBase
     /// <param name="occurrences">The client entity event datas.</param>
     /// <returns>an <see cref="ApiEventResponse"/> instance or InvalidOperationException.</returns>
     /// <exception cref="MethodAccessException">The service API key is missing.</exception>
-    /// <exception cref="InvalidOperationException">The entity with the specified identifier is missing.</exception>
     [HttpPost]
     [Route("{apikey}/event/occurrences")]
     public Api.ApiEventResponse SaveOccurrencesScriptingEngine(string apikey, [FromBody] ClientEntityOccurrences[] occurrences)
@@ -262,7 +264,7 @@ public class ApiServiceController : ControllerBase
             throw new NotSupportedException(message);
         }
 
-        if (apikey.Equals("development", StringComparison.OrdinalIgnoreCase))
+        if (apikey.Equals(this.developmentApiKey, StringComparison.OrdinalIgnoreCase))
         {
             this.logger.LogWarning(StringHelper.FormatInvariantCulture(ScriptingModelResources.SaveOfTimeSeriesIsDisabled, timeSeriesId));
             foreach (var sample in dataSamplesQuery)
@@ -505,8 +507,9 @@ public class ApiServiceController : ControllerBase
         var activeOccurrences = allActiveEvents.Where(x => x.Entity == entity && x.Definition.Id == model.EventId).SelectMany(q => q.Occurrences);
 
         var eventDataSamples = activeOccurrences.ToEventData();
+        var entityDetails = model.EventDetails.Where(x => x.EntityId == entity.Id).ToArray();
 
-        foreach (var sample in model.EventDetails)
+        foreach (var sample in entityDetails)
         {
             eventDataSamples.RemoveAll(x => x.Time == sample.Time);
             var eventData = this.CreateEventData(sample);
@@ -515,8 +518,8 @@ public class ApiServiceController : ControllerBase
 
         var eventDefinition = EventDefinition.FromId(model.EventId);
         var setEntity = this.entityStore.GetEntity(entity.Id);
-        var minTime = model.EventDetails.Min(x => x.Time);
-        var maxTime = model.EventDetails.Max(x => x.Time);
+        var minTime = entityDetails.Min(x => x.Time);
+        var maxTime = entityDetails.Max(x => x.Time);
 
         var timeSeriesDataSamplesChanges = new List<TimeSeriesDataSamplesChange>();
 
@@ -573,7 +576,7 @@ public class ApiServiceController : ControllerBase
 
         foreach (var data in datas)
         {
-            var entity = entities.Single(e => e.Id == data.EntityId);
+            var entity = entities.SingleOrDefault(e => e.Id == data.EntityId);
 
             if (this.IsCustomEventDefintion(data.EventId) && entity is not null)
             {

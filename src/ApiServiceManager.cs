@@ -9,6 +9,7 @@ namespace FendaVia.Influx.ScriptingEngine
     using FendaVia.Em2s.TimeSeries;
     using FendaVia.Influx.Execution;
     using FendaVia.Influx.TimeSeries;
+    using Microsoft.Extensions.Configuration;
 
     /// <summary>
     /// Default implementation of IApiServiceManager
@@ -26,15 +27,22 @@ namespace FendaVia.Influx.ScriptingEngine
         private readonly InfluxExecutionSimulation simulation;
 
         /// <summary>
+        /// The development API key, or null when the setting does not name one
+        /// </summary>
+        private readonly string developmentApiKey;
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="ApiServiceManager"/> class.
         /// </summary>
         /// <param name="scriptSessionManager">The scripting engine data session manager.</param>
         /// <param name="influxContext">The influx context.</param>
+        /// <param name="configuration">The configuration, which may name the development API key.</param>
         public ApiServiceManager(
-            IScriptDataSessionManager scriptSessionManager, IInfluxContext influxContext)
+            IScriptDataSessionManager scriptSessionManager, IInfluxContext influxContext, IConfiguration configuration)
         {
             this.scriptSessionManager = scriptSessionManager;
             this.simulation = influxContext.Simulation;
+            this.developmentApiKey = configuration[Consts.DevelopmentApiKeySetting];
         }
 
         /// <summary>
@@ -44,7 +52,7 @@ namespace FendaVia.Influx.ScriptingEngine
         /// <returns>A <see cref="ScriptDataSession"/>.</returns>
         public ScriptDataSession GetScriptDataSession(string apiKey)
         {
-            if (apiKey.Equals("development", StringComparison.OrdinalIgnoreCase))
+            if (apiKey.Equals(this.developmentApiKey, StringComparison.OrdinalIgnoreCase))
             {
                 return new ScriptDataSession(this.simulation)
                 {

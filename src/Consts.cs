@@ -22,6 +22,11 @@ namespace FendaVia.Influx.ScriptingEngine
         public const string ApiDataBaseUrl = "api/models";
 
         /// <summary>
+        /// The setting that names the development API key; with no such setting there is none.
+        /// </summary>
+        public const string DevelopmentApiKeySetting = "ScriptingEngine:DevelopmentApiKey";
+
+        /// <summary>
         /// Creates the trace source.
         /// </summary>
         /// <returns>A <see cref="TraceSource" />.</returns>

@@ -25,23 +25,23 @@ public class ApiEventTests(HostFixture host)
         Assert.Equal(2, responses.Count());
         Assert.All(responses, r => Assert.Equal(0, (int)r["StatusCode"]));
         var @event = responses[1]["Events"].Single();
-        Assert.Equal(new DateTime(2026, 12, 1, 2, 0, 0), (DateTime)@event["EndDate"]);
-        Assert.Equal((2, 5.0, 0), ((int)@event["NumberOfOccurrences"], (double)@event["Quantification"], (int)@event["EventStatus"]));
+        Assert.Equal((new DateTime(2026, 12, 1, 2, 0, 0), new DateTime(2026, 12, 1, 2, 0, 0)), ((DateTime)@event["StartDate"], (DateTime)@event["EndDate"]));
+        Assert.Equal((1, 5.0, 0), ((int)@event["NumberOfOccurrences"], (double)@event["Quantification"], (int)@event["EventStatus"]));
     }
 
     [Theory]
-    [InlineData(HostFixture.North, 0, "NO ERROR")]
-    [InlineData("22222222-0000-0000-0000-0000000000ff", -99, "Sequence contains no matching element")]
-    public async Task EventDataOfAnEntityMakesItsEvent(string entity, int statusCode, string message)
+    [InlineData(HostFixture.North, 8.5)]
+    [InlineData("22222222-0000-0000-0000-0000000000ff", null)]
+    public async Task EventDataOfAnEntityMakesItsEvent(string entity, double? quantification)
     {
         var response = await host.PostJson($"{Events}/event-data", new[]
         {
             new { EventId = HostFixture.HighLevel, EntityId = entity, EventDatas = new[] { new { Time = "2026-12-05T00:00:00Z", State = true, Value = 8.5 } } },
         });
 
-        Assert.Equal((statusCode, message), ((int)response["statusCode"], (string)response["statusMsg"]));
+        Assert.Equal((0, "NO ERROR"), ((int)response["statusCode"], (string)response["statusMsg"]));
         var events = response["events"];
-        Assert.Equal(statusCode == 0 ? 8.5 : null, events.HasValues ? (double?)events.Last()["quantification"] : null);
+        Assert.Equal(quantification, events.HasValues ? (double?)events.Last()["quantification"] : null);
     }
 
     [Fact]

@@ -43,7 +43,7 @@ public sealed class HostFixture : IAsyncLifetime
     {
         var data = Path.Combine(Path.GetTempPath(), "scripting-tests-" + Guid.NewGuid());
         Host = await InfluxHost.StartAsync(Path.Combine(AppContext.BaseDirectory, "workspace.json"),
-            ["--urls", "http://127.0.0.1:0", "--DataDirectory", data], new ScriptingEngineModule(), TextWriter.Synchronized(Output));
+            ["--urls", "http://127.0.0.1:0", "--DataDirectory", data, "--ScriptingEngine:DevelopmentApiKey", "development"], new ScriptingEngineModule(), TextWriter.Synchronized(Output));
         Client = new HttpClient { BaseAddress = new Uri(Host.BaseUrl) };
     }
 
