@@ -24,7 +24,7 @@ using System.Threading.Tasks;
 ///  <see cref="ApiServiceController"/> implements all the request that can be done by the global and local model engine controllers.
 /// </summary>
 [AllowAnonymous]
-[Route("api/models")]
+[Route(Consts.ApiDataBaseUrl)]
 [NewtonsoftJsonConvention]
 [ApiExplorerSettings(GroupName = "UrbanDrainage")]
 public class ApiServiceController : ControllerBase
@@ -156,16 +156,15 @@ public class ApiServiceController : ControllerBase
                 throw new NotSupportedException();
         }
 
-        var result = new ApiDoubleDataSample[] { };
+        ApiDoubleDataSample[] result;
         if (queryOptions != TimeSeriesExtensionQueryFlags.None)
         {
-            var tuple = data.Select(d => new AdvancedApiDoubleDataSample(d)).ToArray();
-            result = tuple;
+            result = data.Select(d => new AdvancedApiDoubleDataSample(d)).ToArray();
         }
         else
         {
-                    result = data.Select(d => new ApiDoubleDataSample(d)).ToArray();
-                }
+            result = data.Select(d => new ApiDoubleDataSample(d)).ToArray();
+        }
 
         return this.JsonContent(result);
     }
@@ -179,7 +178,7 @@ public class ApiServiceController : ControllerBase
     /// <exception cref="MethodAccessException">The service API key is missing.</exception>
     [HttpPost]
     [Route("{apikey}/event/event-data")]
-    public Api.ApiEventResponse SaveEventDataFromScripingData(string apikey, [FromBody] ClientEntityEventDatas[] eventDatas)
+    public ApiEventResponse SaveEventDataFromScripingData(string apikey, [FromBody] ClientEntityEventDatas[] eventDatas)
     {
         ValidationHelper.IsNotNull(eventDatas);
         _ = this.apiServiceManager.GetScriptDataSession(apikey);
@@ -213,7 +212,7 @@ public class ApiServiceController : ControllerBase
     /// <exception cref="MethodAccessException">The service API key is missing.</exception>
     [HttpPost]
     [Route("{apikey}/event/occurrences")]
-    public Api.ApiEventResponse SaveOccurrencesScriptingEngine(string apikey, [FromBody] ClientEntityOccurrences[] occurrences)
+    public ApiEventResponse SaveOccurrencesScriptingEngine(string apikey, [FromBody] ClientEntityOccurrences[] occurrences)
     {
         ValidationHelper.IsNotNull(occurrences);
         _ = this.apiServiceManager.GetScriptDataSession(apikey);
@@ -359,7 +358,7 @@ public class ApiServiceController : ControllerBase
     /// <returns>The Action.</returns>
     [HttpPost]
     [Route("{apiKey}/eventdata")]
-    public ActionResult<Api.ApiEventResponse[]> EventCreate(string apiKey, [FromBody] ApiEventModel model)
+    public ActionResult<ApiEventResponse[]> EventCreate(string apiKey, [FromBody] ApiEventModel model)
     {
         this.apiServiceManager.GetScriptDataSession(apiKey);
 
@@ -410,7 +409,7 @@ public class ApiServiceController : ControllerBase
 
         var entityObject = this.entityStore.GetEntity(entityGuid);
 
-        var entityJSON = new EntitySerializer(this.modelMetadata, this.entityStore).SerializeEntities(new System.Collections.Generic.List<EntityBase>() { entityObject }, false, Array.Empty<Entities.Filter.INestedFilter>(), queryDepth);
+        var entityJSON = new EntitySerializer(this.modelMetadata, this.entityStore).SerializeEntities(new List<EntityBase>() { entityObject }, false, Array.Empty<Entities.Filter.INestedFilter>(), queryDepth);
 
         return this.Content(entityJSON, "application/json");
     }
@@ -436,8 +435,7 @@ public class ApiServiceController : ControllerBase
     {
         var model = eventDatas.ToApiEventModel();
 
-        var clientEvent = this.ProcessEvents(model, activeEvents, entity);
-        return clientEvent;
+        return this.ProcessEvents(model, activeEvents, entity);
     }
 
     private ScriptingClientEvent[] ProcessOccurrence(ClientEntityOccurrences clientOccurrences, Event[] activeEvents, EntityBase entity)
@@ -643,8 +641,8 @@ public class ApiServiceController : ControllerBase
 
     private ScalarTimeSeries GetScalarTimeSeries(string timeSeriesId)
     {
-        var tmstmpIdentifier = WebServiceValidationHelper.ParseGuidId(timeSeriesId, nameof(timeSeriesId));
-        var entity = this.entityStore.Entities.SingleOrDefault(e => e.Id == tmstmpIdentifier);
+        var timeSeriesIdentifier = WebServiceValidationHelper.ParseGuidId(timeSeriesId, nameof(timeSeriesId));
+        var entity = this.entityStore.Entities.SingleOrDefault(e => e.Id == timeSeriesIdentifier);
         if (entity is not ScalarTimeSeries timeSeries)
         {
             throw new InvalidOperationException(StringHelper.FormatInvariantCulture(ScriptingModelResources.TimeSeriesNotFound, timeSeriesId));
