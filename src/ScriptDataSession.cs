@@ -117,7 +117,7 @@ public sealed class ScriptDataSession
 
     internal string GetWebServiceUrl(params string[] fragments)
     {
-        var listOfStrings = new List<string>() { "api/models", ApiKey };
+        var listOfStrings = new List<string>() { Consts.ApiDataBaseUrl, ApiKey };
         // A call with no fragments passes an empty array. Only an explicit null skips the
         // AddRange.
         if (fragments != null)

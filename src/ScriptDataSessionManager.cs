@@ -72,10 +72,9 @@ public sealed class ScriptDataSessionManager : IScriptDataSessionManager
     {
         lock (sessions)
         {
-            ScriptDataSession session = null;
             // A null apiKey makes TryGetValue throw ArgumentNullException instead of the
             // InvalidOperationException below.
-            if (sessions.TryGetValue(apiKey, out session))
+            if (sessions.TryGetValue(apiKey, out var session))
             {
                 return session;
             }
