@@ -20,10 +20,7 @@ namespace FendaVia.Influx.ScriptingEngine
         {
             if (dataSample.IsNotMissing() && dataSample.Value != null)
             {
-                this.Value = dataSample.Value.Rows.Select(r =>
-                {
-                    return (object[])r.ColumnRawData;
-                }).ToArray();
+                this.Value = dataSample.Value.Rows.Select(r => r.ColumnRawData).ToArray();
             }
         }
 

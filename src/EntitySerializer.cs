@@ -124,9 +124,9 @@ namespace FendaVia.Influx.ScriptingEngine
                 //Recurse
                 var directChildren = this.GetChildren(entity);
                 List<EntityBaseSerializerProxy> returnValue = new List<EntityBaseSerializerProxy>();
-                foreach (var proxy in directChildren)
+                foreach (var child in directChildren)
                 {
-                    returnValue.AddRange(this.GetFilteredChildren(proxy, entityFilters, currentDepth + 1));
+                    returnValue.AddRange(this.GetFilteredChildren(child, entityFilters, currentDepth + 1));
                 }
                 return returnValue;
             }

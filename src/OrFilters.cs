@@ -54,9 +54,7 @@ namespace FendaVia.Influx.ScriptingEngine
                 }
             }
 
-            var clone = new OrFilters(clonedFilters);
-
-            return clone;
+            return new OrFilters(clonedFilters);
         }
 
         /// <summary>

@@ -62,12 +62,11 @@ namespace FendaVia.Influx.ScriptingEngine
                         .SelectNonNull(t => new EntityTypeFilter(t.ClrType))));
 
             var serializer = new EntitySerializer(context.ModelMetadata, context.EntityStore);
-            var jsonString = serializer.SerializeEntities(
+            return serializer.SerializeEntities(
                 new List<EntityBase> {Entity},
                 AddChildren,
                 new List<INestedFilter> {inspectionDepthFilter},
                 InspectionDepth);
-            return jsonString;
         }
     }
 }

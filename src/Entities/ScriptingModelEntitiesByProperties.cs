@@ -31,7 +31,7 @@ public abstract class ScriptingModelEntitiesByProperties : ScriptingModelParamet
         var entityFilters = Properties.SelectMany(property => FilterFactory.BuildFilters(property, null, context.ModelMetadata));
         // Serialization starts from the single configured root, includes children, and has no
         // depth limit.
-        return serializer.SerializeEntities([RootEntity.Instance], true, entityFilters, InfiniteDepth);
+        return serializer.SerializeEntities([RootEntity.Instance], IncludeChildren, entityFilters, InfiniteDepth);
     }
 
     [DataMember]

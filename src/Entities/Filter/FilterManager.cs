@@ -188,15 +188,14 @@ namespace FendaVia.Influx.ScriptingEngine.Entities.Filter
         /// </summary>
         private static T? FindNode<T>(T branchToFindIn, T nodeToFind) where T : INode<T>
         {
-            var nodeToReview = branchToFindIn;
             T? nodeFound = default;
             // Matches by Id rather than by reference, because the merged chains are separate
             // clones.
-            if (nodeToReview.Id == nodeToFind.Id)
+            if (branchToFindIn.Id == nodeToFind.Id)
             {
-                return nodeToReview;
+                return branchToFindIn;
             }
-            foreach (var child in nodeToReview.Children)
+            foreach (var child in branchToFindIn.Children)
             {
                 // /!\ Recursive call up &Return
                 nodeFound = FindNode(child, nodeToFind);
