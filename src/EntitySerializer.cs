@@ -67,7 +67,7 @@ namespace FendaVia.Influx.ScriptingEngine
                 // again under a different root.
                 var visited = new HashSet<Guid>();
 
-                //SistemiRef3/Dev_658: scrittura del separatore di oggetti sulla collezione serializzata
+                // Scrittura del separatore di oggetti sulla collezione serializzata
                 if (isFirstEntity)
                 {
                     sb.Append('{');
@@ -157,7 +157,7 @@ namespace FendaVia.Influx.ScriptingEngine
             var type = entityProxy.Entity.GetType();
             var metadata = this.modelMetadata.GetTypeMetadata(type);
 
-            //SistemiRef3/Epic-170: Serializzo preventivamente alcune proprietà degli oggetti in modo pulito perché devono essere messe per prime nel JSON
+            // Serializzo preventivamente alcune proprietà degli oggetti in modo pulito perché devono essere messe per prime nel JSON
 
             yield return JsonConvert.SerializeObject(new JProperty("type", type.FullName), jsonSerializerSettings);
             // These five fields are written first, and their property names are excluded below so

@@ -254,7 +254,6 @@ namespace FendaVia.Influx.ScriptingEngine
                 Directory.CreateDirectory(execution.RunDirectory);
             }
 
-            // data session here
             var scriptDataSessionManager = context.ServiceProvider.GetService<IScriptDataSessionManager>();
             // The session must be released in the finally block, including when the script fails,
             // times out or is cancelled.
@@ -264,18 +263,16 @@ namespace FendaVia.Influx.ScriptingEngine
 
             try
             {
-                // process execution here
-
-                var InstanceDirectory = execution.RunDirectory;
+                var instanceDirectory = execution.RunDirectory;
                 // The readme, parameters and progress files are written before the process starts,
                 // so the script can read them at once.
-                File.WriteAllBytes(Path.Combine(InstanceDirectory, "readme.md"), ScriptingModelResources.ScriptingEngineReadme);
+                File.WriteAllBytes(Path.Combine(instanceDirectory, "readme.md"), ScriptingModelResources.ScriptingEngineReadme);
 
                 var serializer = new ScriptingModelParametersSerializer(this);
                 var json = serializer.Serialize(context, scriptDataSession);
-                File.WriteAllText(Path.Combine(InstanceDirectory, "parameters.json"), json);
+                File.WriteAllText(Path.Combine(instanceDirectory, "parameters.json"), json);
 
-                var progressFilePath = Path.Combine(InstanceDirectory, "progress.json");
+                var progressFilePath = Path.Combine(instanceDirectory, "progress.json");
                 // Starting at 0 overwrites any stale progress and lets the reader return a value
                 // before the script writes its own.
                 File.WriteAllText(progressFilePath, "{\"progress\":0}");
@@ -304,7 +301,6 @@ namespace FendaVia.Influx.ScriptingEngine
                     CreateNoWindow = false
                 });
 
-                // wait + report progress
                 var endTime = DateTime.Now + ExecutionTimeout;
                 // The deadline uses local wall-clock time; a zero timeout skips the loop and the
                 // still-running process is killed at once.
@@ -331,7 +327,6 @@ namespace FendaVia.Influx.ScriptingEngine
                     }
                 }
 
-                // cancel or timeout
                 if (!process.HasExited)
                 {
                     // Killing first means cancellation and timeout both leave no running process;
