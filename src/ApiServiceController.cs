@@ -462,7 +462,7 @@ public class ApiServiceController : ControllerBase
         var eventDefinition = EventDefinition.FromId(clientOccurrences.EventId);
         var setEntity = this.entityStore.GetEntity(clientOccurrences.EntityId);
 
-        var activeEventDefinitions = new List<ScriptingClientEvent>();
+        var clientEvents = new List<ScriptingClientEvent>();
 
         var timeSeriesDataSamplesChanges = clientOccurrences.Occurrences.Select(item => new TimeSeriesDataSamplesChange(null, item.StartTime, item.EndTime)).ToList();
 
@@ -477,10 +477,10 @@ public class ApiServiceController : ControllerBase
 
             var resultEvents = computeManager.ProcessOccurencesData(instance, eventDataSamples, refOcurrences);
 
-            activeEventDefinitions.AddRange(resultEvents.Select(e => new ScriptingClientEvent(e)));
+            clientEvents.AddRange(resultEvents.Select(e => new ScriptingClientEvent(e)));
         }
 
-        return activeEventDefinitions.ToArray();
+        return clientEvents.ToArray();
     }
 
     private EventData CreateEventData(ClientOccurrence occurrence)
@@ -523,7 +523,7 @@ public class ApiServiceController : ControllerBase
 
         timeSeriesDataSamplesChanges.Add(new TimeSeriesDataSamplesChange(null, minTime, maxTime));
 
-        var activeEventDefinitions = new List<ScriptingClientEvent>();
+        var clientEvents = new List<ScriptingClientEvent>();
         foreach (var generator in this.eventManagerConfiguration.Generators)
         {
             var dataGeneratorContext = new EventDataGeneratorContext(this.eventManager, this.eventRepository, this.eventWorkflowManager, new System.Threading.CancellationTokenSource().Token, timeSeriesDataSamplesChanges);
@@ -537,10 +537,10 @@ public class ApiServiceController : ControllerBase
 
             var resultEvents = computeManager.ProcessEventData(instance, eventDataSamples);
 
-            activeEventDefinitions.AddRange(resultEvents.Select(e => new ScriptingClientEvent(e)));
+            clientEvents.AddRange(resultEvents.Select(e => new ScriptingClientEvent(e)));
         }
 
-        return activeEventDefinitions.ToArray();
+        return clientEvents.ToArray();
     }
 
     private EventData CreateEventData(ApiEventDetails sample)
