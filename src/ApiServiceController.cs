@@ -2,7 +2,6 @@ namespace FendaVia.Influx.ScriptingEngine;
 
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using FendaVia.Em2s;
@@ -39,7 +38,6 @@ public class ApiServiceController : ControllerBase
     private readonly IModelMetadata modelMetadata;
     private readonly JsonSerializerSettings serializerSettings;
     private readonly IRainEventRepository rainEventRepository;
-    private readonly string developmentApiKey;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="ApiServiceController"/> class.
@@ -53,13 +51,12 @@ public class ApiServiceController : ControllerBase
     /// <param name="apiServiceManager">The api service manager.</param>
     /// <param name="modelMetadata">The metadata.</param>
     /// <param name="logger">The logger.</param>
-    /// <param name="configuration">The configuration, which may name the development API key.</param>
     /// <exception cref="System.ArgumentNullException">
     /// eventManager
     /// or
     /// eventRepository. 
     /// </exception>
-    public ApiServiceController(IEventManager eventManager, IEventManagerConfiguration eventManagerConfiguration, IEventRepository eventRepository, IEventWorkflowManager eventWorkflowManager, IEntityStore entityStore, IRainEventRepository rainEventRepository, IApiServiceManager apiServiceManager, IModelMetadata modelMetadata, ILogger<ApiServiceController> logger, IConfiguration configuration)
+    public ApiServiceController(IEventManager eventManager, IEventManagerConfiguration eventManagerConfiguration, IEventRepository eventRepository, IEventWorkflowManager eventWorkflowManager, IEntityStore entityStore, IRainEventRepository rainEventRepository, IApiServiceManager apiServiceManager, IModelMetadata modelMetadata, ILogger<ApiServiceController> logger)
     {
         ValidationHelper.IsNotNull(eventManager);
         ValidationHelper.IsNotNull(eventManagerConfiguration);
@@ -76,7 +73,6 @@ public class ApiServiceController : ControllerBase
         this.apiServiceManager = apiServiceManager;
         this.modelMetadata = modelMetadata;
         this.logger = logger;
-        this.developmentApiKey = configuration[Consts.DevelopmentApiKeySetting];
 
         this.serializerSettings = new JsonSerializerSettings
         {
@@ -263,7 +259,7 @@ public class ApiServiceController : ControllerBase
             throw new NotSupportedException(message);
         }
 
-        if (apikey.Equals(this.developmentApiKey, StringComparison.OrdinalIgnoreCase))
+        if (this.apiServiceManager.IsDevelopmentApiKey(apikey))
         {
             this.logger.LogWarning(StringHelper.FormatInvariantCulture(ScriptingModelResources.SaveOfTimeSeriesIsDisabled, timeSeriesId));
             foreach (var sample in dataSamplesQuery)

@@ -52,7 +52,7 @@ namespace FendaVia.Influx.ScriptingEngine
         /// <returns>A <see cref="ScriptDataSession"/>.</returns>
         public ScriptDataSession GetScriptDataSession(string apiKey)
         {
-            if (apiKey.Equals(this.developmentApiKey, StringComparison.OrdinalIgnoreCase))
+            if (this.IsDevelopmentApiKey(apiKey))
             {
                 return new ScriptDataSession(this.simulation)
                 {
@@ -63,6 +63,16 @@ namespace FendaVia.Influx.ScriptingEngine
             var session = this.scriptSessionManager.GetDataSession(apiKey);
             InfluxAsyncQueryOptions.SetSimulation(session.UDSimulationId);
             return session;
+        }
+
+        /// <summary>
+        /// Tells whether the key is the development API key that the setting names.
+        /// </summary>
+        /// <param name="apiKey">The API key.</param>
+        /// <returns>True for the development API key; always false when the setting names none.</returns>
+        public bool IsDevelopmentApiKey(string apiKey)
+        {
+            return apiKey.Equals(this.developmentApiKey, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ namespace FendaVia.Influx.ScriptingEngine
     public interface IApiServiceManager
     {
         ScriptDataSession GetScriptDataSession(string apiKey);
+        bool IsDevelopmentApiKey(string apiKey);
         Task SaveDataSamplesAsync(string apikey, ScalarTimeSeries scalarTimeSeries, IEnumerable<ApiDoubleDataSample> dataSamplesQuery, CancellationToken cancellationToken = default);
     }
 }
